@@ -58,7 +58,7 @@ namespace Syromex.UpgradeWrap {
         /// <summary>
         /// failJmpUrl 、 Timeout sec
         /// </summary>
-        private static string portPath = @"C:\ProgramData\Syromex\ModuleUpgrade\";
+        private static string portPath = Const.rootFolder;
         private static int s_requestTimeOutSec = 30;
         /// <summary>
         /// Passed on to the tasks and the client as seconds.
@@ -131,12 +131,12 @@ namespace Syromex.UpgradeWrap {
                 ClientFolder ();
                 //delete old record
                 RecordFileHelper.DeleteOldFile ();
-                ResourceRelease ();
-                CopyNpsFile ();
                 s_KillAppPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
                 if (File.Exists (Path.Combine (s_KillAppPath, "UpgradeDebug"))) {
                     bDebug = true;
                 }
+                ResourceRelease ();
+                CopyNpsFile ();
                 UpgradeInterface.app_id = app_id;
                 UpgradeInterface.sku = sku;
                 s_googleTrackingID = googleTrackingID;
@@ -725,19 +725,19 @@ namespace Syromex.UpgradeWrap {
         private static void CopyFile (DirectoryInfo folders, string lastPath) {
             foreach (var file in folders.GetFiles ()) {
                 if (file.Exists) {
-                    var fileName = file.FullName.Substring (file.FullName.LastIndexOf ('\\'));
+                    var fileName = file.FullName.Substring (file.FullName.LastIndexOf (Path.DirectorySeparatorChar));
                     file.CopyTo (lastPath + fileName, true);
                 }
             }
             foreach (var folder in folders.GetDirectories ()) {
-                var folderName = folder.FullName.Substring (folder.FullName.LastIndexOf ('\\'));
+                var folderName = folder.FullName.Substring (folder.FullName.LastIndexOf (Path.DirectorySeparatorChar));
                 var nextPath = lastPath + folderName;
                 if (!Directory.Exists (nextPath)) {
                     CreateDir (nextPath);
                 }
                 lastPath = nextPath;
                 CopyFile (folder, lastPath);
-                lastPath = lastPath.Substring (0, lastPath.LastIndexOf ('\\'));
+                lastPath = lastPath.Substring (0, lastPath.LastIndexOf (Path.DirectorySeparatorChar));
             }
         }
         #endregion

@@ -282,12 +282,12 @@ namespace Syromex.UpgradeWrap.Helpers
         }
         /// <summary>
         /// With isAppend, entries already in the file win for keys present in both places, and only
-        /// keys new to the file are added from DownloadParamsDict. When isAppend is true and the
-        /// file does not exist, nothing is written.
+        /// keys new to the file are added from DownloadParamsDict. When the file does not exist,
+        /// it is written as without isAppend.
         /// </summary>
         public static void writeUpgradeParamsJson(string filePath, bool isAppend = false)
         {
-            if (isAppend)
+            if (isAppend && File.Exists(filePath))
             {
                 if (File.Exists(filePath))
                 {

@@ -48,7 +48,7 @@ namespace Syromex.UpgradeWrap.Tasks
         }
 
         private void CheckStart() {
-            if (State == TaskState.Init)
+            if (State == AsyncTaskState.None)
                 Start();
         }
 

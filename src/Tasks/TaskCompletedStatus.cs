@@ -1,0 +1,10 @@
+namespace Syromex.UpgradeWrap.Tasks
+{
+    public enum TaskCompletedStatus
+    {
+        Success,
+        Failed,
+        Cancelled,
+        Timeout
+    }
+}
