@@ -174,7 +174,7 @@ namespace Syromex.UpgradeWrap.Tasks
                     int ntime = 8;
                     while (true)
                     {
-                        if (Process.GetProcessById(pid) != null)
+                        if (!Process.GetProcessById(pid).HasExited)
                         {
                             ntime--;
                             Sleep(100);
