@@ -14,16 +14,12 @@ namespace Syromex.UpgradeWrap.Tasks
 
         public DownloadInstallTask(string app_id, string language, string sku, string moduleId, string installArguments,
             string portPath, int requestTimeOutSec, int downloadTimeOutSec, bool bDebug)
+            : base(app_id, null, installArguments, portPath, downloadTimeOutSec, bDebug)
         {
-            this.app_id = app_id;
             this.language = language;
             this.sku = sku;
             this.moduleId = moduleId;
-            this.installArguments = installArguments;
-            this.portPath = portPath;
             this.requestTimeOutSec = requestTimeOutSec;
-            this.downloadTimeOutSec = downloadTimeOutSec;
-            this.bDebug = bDebug;
         }
 
         protected override bool OnPreWork()

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Syromex.UpgradeWrap;
+using Syromex.UpgradeWrap.Tasks;
 using Xunit;
 using static UpgradeWrap.Tests.UpgradeHost;
 
@@ -87,13 +88,17 @@ namespace UpgradeWrap.Tests
         }
 
         [Fact]
-        public void DownloadInstallQueriesDownloadsAndInstallsAModule()
+        public void DownloadInstallInstallsAModuleTheServerOffersAndFailsForAnother()
         {
             Init("test.downloadinstall");
             string marker = Path.Combine(host.Work, "downloadinstall.txt");
             var task = UpgradeInterface.DownloadInstall(Transfer, marker + " /quiet");
             Assert.True(task.WaitDone(60000));
             Assert.Equal(marker + " /quiet", WaitForFile(marker)[1]);
+
+            var unknown = UpgradeInterface.DownloadInstall("com.syromex.drfonewin.eraser", marker);
+            Assert.False(unknown.WaitDone(60000));
+            Assert.Equal(TaskCompletedStatus.Failed, unknown.CompletedStatus);
         }
 
         [Fact]
