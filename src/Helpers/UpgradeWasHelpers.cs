@@ -287,7 +287,7 @@ namespace Syromex.UpgradeWrap.Helpers
         /// </summary>
         public static void writeUpgradeParamsJson(string filePath, bool isAppend = false)
         {
-            if (isAppend && File.Exists(filePath))
+            if (isAppend)
             {
                 if (File.Exists(filePath))
                 {
@@ -328,23 +328,20 @@ namespace Syromex.UpgradeWrap.Helpers
                     return;
                 }
             }
-            else
+            if (File.Exists(filePath))
             {
-                if (File.Exists(filePath))
-                {
-                    File.Delete(filePath);
-                }
-                using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite, 4096))
-                {
-                    fs.Seek(0, SeekOrigin.Begin);
-                    string json = JsonConvert.SerializeObject(DownloadParamsDict, Formatting.Indented);
-                    using (var sw = new StreamWriter(fs, RecordFileHelper.encoding))
-                    {
-                        sw.Write(json);
-                    }
-                }
-                RecordFileHelper.AddSecurityControll2File(filePath);
+                File.Delete(filePath);
             }
+            using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite, 4096))
+            {
+                fs.Seek(0, SeekOrigin.Begin);
+                string json = JsonConvert.SerializeObject(DownloadParamsDict, Formatting.Indented);
+                using (var sw = new StreamWriter(fs, RecordFileHelper.encoding))
+                {
+                    sw.Write(json);
+                }
+            }
+            RecordFileHelper.AddSecurityControll2File(filePath);
         }
 
 

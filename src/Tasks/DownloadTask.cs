@@ -30,11 +30,11 @@ namespace Syromex.UpgradeWrap.Tasks
         {
             StepCount = m_id2UpgradeInfo.Count;
             UpgradeWasHelpers.ProgressCallback callback = (progress, contex) => ReportStepProgress((int)progress);
+            UpgradeWasHelpers.ReadUpgradeParamsJson(Path.Combine(RecordFileHelper.AppIdPath, "UpgradeParams.cfg"));
             using (new Timer(OnTimeout, null, timeoutSec * 1000L, Timeout.Infinite))
             {
                 foreach (var moduleId in m_id2UpgradeInfo.Keys)
                 {
-                    UpgradeWasHelpers.ReadUpgradeParamsJson(Path.Combine(RecordFileHelper.AppIdPath, "UpgradeParams.cfg"));
                     DownloadResult result = UpgradeWasHelpers.DownloadPackgeSync(UpgradeWasHelpers.DownloadParamsDict[moduleId], callback);
                     Trace.WriteLine(moduleId + " errcode " + (result == null ? "null" : result.Errcode), "DownloadTask.OnWork");
                     if (timedOut)
