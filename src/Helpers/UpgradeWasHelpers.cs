@@ -287,6 +287,7 @@ namespace Syromex.UpgradeWrap.Helpers
         /// </summary>
         public static void writeUpgradeParamsJson(string filePath, bool isAppend = false)
         {
+            Dictionary<string, DownloadParams> toWrite = DownloadParamsDict;
             if (isAppend)
             {
                 if (File.Exists(filePath))
@@ -311,21 +312,7 @@ namespace Syromex.UpgradeWrap.Helpers
                         if (!oldDict.ContainsKey(key))
                            oldDict.Add(key, DownloadParamsDict[key]);
                     }
-
-                    File.Delete(filePath);
-                    using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite, 4096))
-                    {
-                        fs.Seek(0, SeekOrigin.Begin);
-                        string json = JsonConvert.SerializeObject(oldDict, Formatting.Indented);
-                        using (var sw = new StreamWriter(fs, RecordFileHelper.encoding))
-                        {
-                            sw.Write(json);
-                        }
-                    }
-                    // Called after the writer and stream are disposed, so the file is closed by
-                    // then.
-                    RecordFileHelper.AddSecurityControll2File(filePath);
-                    return;
+                    toWrite = oldDict;
                 }
             }
             if (File.Exists(filePath))
@@ -335,12 +322,13 @@ namespace Syromex.UpgradeWrap.Helpers
             using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite, 4096))
             {
                 fs.Seek(0, SeekOrigin.Begin);
-                string json = JsonConvert.SerializeObject(DownloadParamsDict, Formatting.Indented);
+                string json = JsonConvert.SerializeObject(toWrite, Formatting.Indented);
                 using (var sw = new StreamWriter(fs, RecordFileHelper.encoding))
                 {
                     sw.Write(json);
                 }
             }
+            // Called after the writer and stream are disposed, so the file is closed by then.
             RecordFileHelper.AddSecurityControll2File(filePath);
         }
 
