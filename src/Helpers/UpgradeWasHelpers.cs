@@ -555,7 +555,7 @@ namespace Syromex.UpgradeWrap.Helpers
                 case "zh-TW":
                     i = "CHT";
                     break;
-                case "ko_KR":
+                case "ko-KR":
                     i = "KOR";
                     break;
                 case "ja-JP":

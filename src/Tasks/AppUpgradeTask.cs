@@ -80,7 +80,7 @@ namespace Syromex.UpgradeWrap.Tasks
             }
             catch (System.Exception)
             {
-                
+                bOk = false;
             }
             Trace.WriteLine(" end:" + bOk, "AppUpgradeTask.OnWork");
             return bOk;

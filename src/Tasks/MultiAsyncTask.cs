@@ -63,6 +63,9 @@ namespace Syromex.UpgradeWrap.Tasks
                 catch (Exception ex)
                 {
                     Trace.WriteLine("MultiAsync Task Execute Error: " + ex.ToString());
+                    IsSuccess = false;
+                    error = ex;
+                    ErrorText = ex.Message;
                 }
                 procCount++;
                 if (procCount > taskCount)

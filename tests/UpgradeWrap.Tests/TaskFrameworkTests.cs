@@ -115,6 +115,13 @@ namespace UpgradeWrap.Tests
             Assert.Equal(3, items);
             Assert.Equal("no space", all.ErrorText);
             Assert.Equal(TaskCompletedStatus.Failed, all.CompletedStatus);
+
+            var handlerFails = Work(() => true);
+            handlerFails.Completed += (sender, e) => { throw new InvalidOperationException("handler failed"); };
+            var batch = new MultiAsyncTask(null, null);
+            batch.Add(handlerFails);
+            Assert.False(batch.Start(true));
+            Assert.Equal("handler failed", batch.ErrorText);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Syromex.UpgradeWrap;
+using Syromex.UpgradeWrap.Helpers;
 using Syromex.UpgradeWrap.Tasks;
 using Xunit;
 using static UpgradeWrap.Tests.UpgradeHost;
@@ -30,6 +31,8 @@ namespace UpgradeWrap.Tests
             string client = Path.Combine(folder, "Client", "1.0.0.23", "SharpUpgrade.exe");
             Assert.True(File.Exists(client));
             Assert.Equal("zh-CN", UpgradeInterface.ActiveLanguage);
+            UpgradeInterface.ActiveLanguage = "kor";
+            Assert.Equal("KOR", UpgradeWasHelpers.LanguageTransformation(UpgradeInterface.ActiveLanguage));
             Assert.False(Directory.Exists(nps));
             Assert.Equal("<dark/>", File.ReadAllText(Path.Combine(DataFolder, "NPS", "skins", "dark.xml")));
             Assert.Equal("survey", File.ReadAllText(Path.Combine(DataFolder, "NPS", "nps.cfg")));
@@ -99,6 +102,10 @@ namespace UpgradeWrap.Tests
             var unknown = UpgradeInterface.DownloadInstall("com.syromex.drfonewin.eraser", marker);
             Assert.False(unknown.WaitDone(60000));
             Assert.Equal(TaskCompletedStatus.Failed, unknown.CompletedStatus);
+
+            var handlerFails = UpgradeInterface.DownloadInstall(Transfer, marker);
+            handlerFails.DownloadCompleted += (sender, e) => { throw new InvalidOperationException("host handler"); };
+            Assert.False(handlerFails.WaitDone(60000));
         }
 
         [Fact]
