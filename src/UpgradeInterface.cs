@@ -592,7 +592,7 @@ namespace Syromex.UpgradeWrap {
                         byte[] remoteCode = hashType.ComputeHash (stream);
                         stream.Close ();
 
-                        FileStream fs = new FileStream (localPath, FileMode.Open);
+                        FileStream fs = new FileStream (localPath, FileMode.Open, FileAccess.Read);
                         byte[] localCode = hashType.ComputeHash (fs);
                         fs.Close ();
 

@@ -23,28 +23,30 @@ namespace Syromex.UpgradeWrap.Helpers
         public static int RequestService(string packagePath, string arguments, string portPath)
         {
             int pid = 0;
-            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            string strPort = File.ReadAllText(Path.Combine(portPath, "port"));
-            int port = int.Parse(strPort);
-            Trace.WriteLine("port: " + port, "ClientSocket.RequestService");
-            IPAddress addr = IPAddress.Parse("127.0.0.1");
-            IPEndPoint toBind = new IPEndPoint(addr, port);
-            EndPoint ep = (EndPoint)toBind;
-            if (string.IsNullOrEmpty(arguments)) arguments = "test";
-            string msg = packagePath + " \n " + arguments + " \n Admin \n " + Process.GetCurrentProcess().Id;
-            Trace.WriteLine("msg: " + msg, "ClientSocket.RequestService");
-            byte[] b = Encoding.UTF8.GetBytes(msg);
-            socket.SendTo(b, ep);
-
-            byte[] recv = new byte[1024];
-            int recvLen = socket.ReceiveFrom(recv, ref ep);
-            string strRecv = Encoding.ASCII.GetString(recv, 0, recvLen);
-            Trace.WriteLine("Server: " + strRecv, "ClientSocket.RequestService");
-
-            if (strRecv.Contains("<ok>:"))
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
-                string strPid = strRecv.Replace("<ok>:", "");
-                pid = int.Parse(strPid);
+                string strPort = File.ReadAllText(Path.Combine(portPath, "port"));
+                int port = int.Parse(strPort);
+                Trace.WriteLine("port: " + port, "ClientSocket.RequestService");
+                IPAddress addr = IPAddress.Parse("127.0.0.1");
+                IPEndPoint toBind = new IPEndPoint(addr, port);
+                EndPoint ep = (EndPoint)toBind;
+                if (string.IsNullOrEmpty(arguments)) arguments = "test";
+                string msg = packagePath + " \n " + arguments + " \n Admin \n " + Process.GetCurrentProcess().Id;
+                Trace.WriteLine("msg: " + msg, "ClientSocket.RequestService");
+                byte[] b = Encoding.UTF8.GetBytes(msg);
+                socket.SendTo(b, ep);
+
+                byte[] recv = new byte[1024];
+                int recvLen = socket.ReceiveFrom(recv, ref ep);
+                string strRecv = Encoding.ASCII.GetString(recv, 0, recvLen);
+                Trace.WriteLine("Server: " + strRecv, "ClientSocket.RequestService");
+
+                if (strRecv.Contains("<ok>:"))
+                {
+                    string strPid = strRecv.Replace("<ok>:", "");
+                    pid = int.Parse(strPid);
+                }
             }
 
             return pid;

@@ -305,7 +305,7 @@ namespace Syromex.UpgradeWrap.Helpers
                             oldText = strBuilder.ToString();
                         }
                     }
-                    Dictionary<string, DownloadParams> oldDict = JsonConvert.DeserializeObject<Dictionary<string, DownloadParams>>(oldText);
+                    Dictionary<string, DownloadParams> oldDict = JsonConvert.DeserializeObject<Dictionary<string, DownloadParams>>(oldText) ?? new Dictionary<string, DownloadParams>();
 
                     foreach (string key in DownloadParamsDict.Keys)
                     {
@@ -400,8 +400,15 @@ namespace Syromex.UpgradeWrap.Helpers
                 if (retReport != string.Empty)
                 {
                     ReportReturn retReportReturn = null;
-                    retReportReturn = JsonConvert.DeserializeObject<ReportReturn>(retReport);
-                    if (retReportReturn.code == "0")
+                    try
+                    {
+                        retReportReturn = JsonConvert.DeserializeObject<ReportReturn>(retReport);
+                    }
+                    catch
+                    {
+                        return -2;
+                    }
+                    if (retReportReturn != null && retReportReturn.code == "0")
                     {
                         return 0;//成功
                     }
@@ -436,15 +443,15 @@ namespace Syromex.UpgradeWrap.Helpers
             request.MaximumAutomaticRedirections = 1;
             request.AllowAutoRedirect = true;
             request.Headers.Add(webHeader);
-            Stream requestStream = request.GetRequestStream();
-            requestStream.Write(bytes_data, 0, bytes_data.Length);
-            requestStream.Close();
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            StreamReader myStreamReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
-            string responseString = myStreamReader.ReadToEnd();
-            myStreamReader.Close();
-            response.Close();
-            return responseString;
+            using (Stream requestStream = request.GetRequestStream())
+            {
+                requestStream.Write(bytes_data, 0, bytes_data.Length);
+            }
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            using (StreamReader myStreamReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+            {
+                return myStreamReader.ReadToEnd();
+            }
         }
 
         /// <summary>

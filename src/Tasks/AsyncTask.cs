@@ -104,7 +104,7 @@ namespace Syromex.UpgradeWrap.Tasks
             if (State == AsyncTaskState.None && !synchronous)
             {
                 WaitCallback c = new WaitCallback(DoComplete);
-                c.BeginInvoke(null, null, null);
+                c.BeginInvoke(null, c.EndInvoke, null);
             }
         }
 

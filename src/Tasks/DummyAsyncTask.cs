@@ -24,6 +24,7 @@ namespace Syromex.UpgradeWrap.Tasks
         {
             this.result = isSuccess;
             this.IsSuccess = isSuccess;
+            this.errorText = errorText;
             this.userState = userState;
             this.completed += completed;
         }

@@ -76,21 +76,26 @@ namespace Syromex.UpgradeWrap.Tasks
             cacheProgress = 0;
             System.Threading.Timer timer = new System.Threading.Timer(tcb, this, 1, 1000);
             ModuleUpgradeInfo toolkitInfo=null;
-            foreach (KeyValuePair<string, ModuleUpgradeInfo> kv in m_id2UpgradeInfo)
+            try
             {
-                if (String.Compare(kv.Key,"com.syromex.drfonewin.toolkit")==0)
+                foreach (KeyValuePair<string, ModuleUpgradeInfo> kv in m_id2UpgradeInfo)
                 {
-                    toolkitInfo = kv.Value;
-                    continue;
+                    if (String.Compare(kv.Key,"com.syromex.drfonewin.toolkit")==0)
+                    {
+                        toolkitInfo = kv.Value;
+                        continue;
+                    }
+
+                    Install(kv.Value,ref bInstallOne);
                 }
-
-			    Install(kv.Value,ref bInstallOne);
+                            //toolkit need install later
+                if (toolkitInfo!=null)
+                { Install(toolkitInfo, ref bInstallOne); }
             }
-                        //toolkit need install later
-            if (toolkitInfo!=null)
-            { Install(toolkitInfo, ref bInstallOne); }
-
-             timer.Dispose();
+            finally
+            {
+                timer.Dispose();
+            }
             
             OnProgress(98);
             Sleep(200);

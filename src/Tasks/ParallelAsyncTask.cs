@@ -77,12 +77,12 @@ namespace Syromex.UpgradeWrap.Tasks
                             succeeded &= givenTask == oneTask;
                         else
                             succeeded &= givenTask != oneTask;
-                        if (!succeeded && givenTask != null)
-                        {
-                            errorText = givenTask.ErrorText;
-                            errorCode = givenTask.ErrorCode;
-                            error = givenTask.Error;
-                        }
+                    }
+                    if (!succeeded && givenTask != null)
+                    {
+                        errorText = givenTask.ErrorText;
+                        errorCode = givenTask.ErrorCode;
+                        error = givenTask.Error;
                     }
                     DoComplete(succeeded);
                 }
