@@ -305,7 +305,7 @@ namespace Syromex.UpgradeWrap {
                 // GetModuleUpgradeInfo reports the module as installed. Add throws if the same
                 // module is already listed.
                 updateingModuleId2Ver.Add (upgradeInfo.module_id, upgradeInfo.module_version_name);
-                AppUpgradeTask task = new AppUpgradeTask (app_id, upgradeInfo, installArguments, portPath, s_requestTimeOutSec, bDebug);
+                AppUpgradeTask task = new AppUpgradeTask (app_id, upgradeInfo, installArguments, portPath, s_downloadTimeOutSec, bDebug);
                 task.Completed += upgradeTask_Completed;
                 task.Start ();
                 return task;
@@ -313,7 +313,7 @@ namespace Syromex.UpgradeWrap {
             return null;
         }
 
-        private static Dictionary<string, string> updateingModuleId2Ver = null;
+        private static Dictionary<string, string> updateingModuleId2Ver = new Dictionary<string, string> ();
         private static void upgradeTask_Completed (Object sender, AsyncTaskCompletedEventArgs e) {
             var task = sender as AppUpgradeTask;
             // The entry is removed whatever the outcome; only success writes the forced-update
