@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Syromex.UpgradeWrap;
@@ -103,9 +104,23 @@ namespace UpgradeWrap.Tests
             Assert.False(unknown.WaitDone(60000));
             Assert.Equal(TaskCompletedStatus.Failed, unknown.CompletedStatus);
 
-            var handlerFails = UpgradeInterface.DownloadInstall(Transfer, marker);
-            handlerFails.DownloadCompleted += (sender, e) => { throw new InvalidOperationException("host handler"); };
-            Assert.False(handlerFails.WaitDone(60000));
+            // The product file becomes a FIFO: the task's query waits on it until the handler is in place.
+            string product = Path.Combine(host.Work, "server", "3367", "product");
+            string offer = File.ReadAllText(product);
+            File.Delete(product);
+            Process.Start("mkfifo", product).WaitForExit();
+            try
+            {
+                var handlerFails = UpgradeInterface.DownloadInstall(Transfer, marker);
+                handlerFails.DownloadCompleted += (sender, e) => { throw new InvalidOperationException("host handler"); };
+                File.WriteAllText(product, offer);
+                Assert.False(handlerFails.WaitDone(60000));
+            }
+            finally
+            {
+                File.Delete(product);
+                File.WriteAllText(product, offer);
+            }
         }
 
         [Fact]
