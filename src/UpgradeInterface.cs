@@ -574,7 +574,7 @@ namespace Syromex.UpgradeWrap {
                 const string clientName = "SharpUpgrade.exe";
                 string localPath = Path.Combine (s_clientFolder, clientName);
                 if (String.IsNullOrEmpty (localPath) || File.Exists (localPath)) {
-                    bool flag = false;
+                    bool hashesMatch = false;
                     string remotePath = "";
                     // Compares the embedded SharpUpgrade.exe with the extracted copy by hash. On a
                     // mismatch the client folder is deleted, so the extraction below writes fresh
@@ -597,12 +597,12 @@ namespace Syromex.UpgradeWrap {
                         fs.Close ();
 
                         if (BitConverter.ToString (remoteCode) == BitConverter.ToString (localCode)) {
-                            flag = true;
+                            hashesMatch = true;
                         }
                     }
 
                     //目录下文件被篡改
-                    if (!flag) {
+                    if (!hashesMatch) {
                         Directory.Delete (s_clientFolder, true);
                     }
                 }

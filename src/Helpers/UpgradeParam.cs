@@ -136,10 +136,10 @@ namespace Syromex.UpgradeWrap.Helpers
 
             foreach (KeyValuePair<string, JToken> keyvalue in resultDict)
             {
-                string oldname = keyvalue.Key;
-                string newname = keyvalue.Value.ToString();
-                UpgradeResult r = JsonConvert.DeserializeObject<UpgradeResult>(newname);
-                Result.Add(oldname, r);
+                string key = keyvalue.Key;
+                string resultJson = keyvalue.Value.ToString();
+                UpgradeResult r = JsonConvert.DeserializeObject<UpgradeResult>(resultJson);
+                Result.Add(key, r);
             }
         }
     }

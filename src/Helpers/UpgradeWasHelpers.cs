@@ -68,28 +68,17 @@ namespace Syromex.UpgradeWrap.Helpers
 
         protected void Init()
         {
-            var m1 = new UpgradeParams() { Pid = "3360", Name = "ToolKit" };
-            ProductsPidAndName.Add("com.syromex.drfonewin.toolkit", m1);
-            var m2 = new UpgradeParams() { Pid = "3368", Name = "Switch" };
-            ProductsPidAndName.Add("com.syromex.drfonewin.clone", m2);
-            var m3 = new UpgradeParams() { Pid = "3367", Name = "Transfer" };
-            ProductsPidAndName.Add("com.syromex.drfonewin.transfer", m3);
-            var m4 = new UpgradeParams() { Pid = "3369", Name = "Backup" };
-            ProductsPidAndName.Add("com.syromex.drfonewin.backup", m4);
-            var m5 = new UpgradeParams() { Pid = "3371", Name = "Repair" };
-            ProductsPidAndName.Add("com.syromex.drfonewin.repair", m5);
-            var m6 = new UpgradeParams() { Pid = "3366", Name = "Recover" };
-            ProductsPidAndName.Add("com.syromex.drfonewin.recovery", m6);
-            var m7 = new UpgradeParams() { Pid = "3372", Name = "Unlock" };
-            ProductsPidAndName.Add("com.syromex.drfonewin.unlock", m7);
-            var m8 = new UpgradeParams() { Pid = "4376", Name = "Socialapp" };
-            ProductsPidAndName.Add("com.syromex.drfonewin.socialapp", m8);
-            var m9 = new UpgradeParams() { Pid = "3370", Name = "Eraser" };
-            ProductsPidAndName.Add("com.syromex.drfonewin.eraser", m9);
-            var m10 = new UpgradeParams() { Pid = "5763", Name = "VirtualLocation" };
-            ProductsPidAndName.Add("com.syromex.drfonewin.virtuallocation", m10);
-            var m11 = new UpgradeParams() { Pid = "10900", Name = "PasswordManager" };
-            ProductsPidAndName.Add("com.syromex.drfonewin.passwordmanager", m11);
+            ProductsPidAndName.Add("com.syromex.drfonewin.toolkit", new UpgradeParams() { Pid = "3360", Name = "ToolKit" });
+            ProductsPidAndName.Add("com.syromex.drfonewin.clone", new UpgradeParams() { Pid = "3368", Name = "Switch" });
+            ProductsPidAndName.Add("com.syromex.drfonewin.transfer", new UpgradeParams() { Pid = "3367", Name = "Transfer" });
+            ProductsPidAndName.Add("com.syromex.drfonewin.backup", new UpgradeParams() { Pid = "3369", Name = "Backup" });
+            ProductsPidAndName.Add("com.syromex.drfonewin.repair", new UpgradeParams() { Pid = "3371", Name = "Repair" });
+            ProductsPidAndName.Add("com.syromex.drfonewin.recovery", new UpgradeParams() { Pid = "3366", Name = "Recover" });
+            ProductsPidAndName.Add("com.syromex.drfonewin.unlock", new UpgradeParams() { Pid = "3372", Name = "Unlock" });
+            ProductsPidAndName.Add("com.syromex.drfonewin.socialapp", new UpgradeParams() { Pid = "4376", Name = "Socialapp" });
+            ProductsPidAndName.Add("com.syromex.drfonewin.eraser", new UpgradeParams() { Pid = "3370", Name = "Eraser" });
+            ProductsPidAndName.Add("com.syromex.drfonewin.virtuallocation", new UpgradeParams() { Pid = "5763", Name = "VirtualLocation" });
+            ProductsPidAndName.Add("com.syromex.drfonewin.passwordmanager", new UpgradeParams() { Pid = "10900", Name = "PasswordManager" });
             ReadPidConfigFileToJson();
         }
 
@@ -103,11 +92,11 @@ namespace Syromex.UpgradeWrap.Helpers
             string jsonParam = param.toString();
             // The capacity here and the length passed to the native call must stay equal. The
             // reply is limited to 1024 characters.
-            StringBuilder new_name = new StringBuilder(1024);
-            check_upgrade_c(jsonParam, new_name, 1024);
+            StringBuilder retStr = new StringBuilder(1024);
+            check_upgrade_c(jsonParam, retStr, 1024);
             try
             {
-                res = JsonConvert.DeserializeObject<UpgradeResult>(new_name.ToString());
+                res = JsonConvert.DeserializeObject<UpgradeResult>(retStr.ToString());
             }
             catch (Exception e)
             {
@@ -127,12 +116,12 @@ namespace Syromex.UpgradeWrap.Helpers
             {
                 jsonParam += p.toString();
             }
-            StringBuilder vlist = new StringBuilder(8192);
+            StringBuilder retStr = new StringBuilder(8192);
             // The 8192-character buffer must hold the replies for every module in one call.
-            check_upgrade_multi_c(jsonParam, vlist, 8192);
-            Trace.WriteLine("MultiUpgrade Result : " + vlist);
+            check_upgrade_multi_c(jsonParam, retStr, 8192);
+            Trace.WriteLine("MultiUpgrade Result : " + retStr);
             MultiUpgradeResult res = new MultiUpgradeResult();
-            res.setJsonStr(vlist.ToString());
+            res.setJsonStr(retStr.ToString());
             return res;
         }
 
@@ -144,11 +133,11 @@ namespace Syromex.UpgradeWrap.Helpers
         {
             DownloadResult res = null;
             string jsonParam = param.toString();
-            StringBuilder vlist = new StringBuilder(1024);
-            download_package_c(jsonParam, vlist, 1024, callback, IntPtr.Zero);
+            StringBuilder retStr = new StringBuilder(1024);
+            download_package_c(jsonParam, retStr, 1024, callback, IntPtr.Zero);
             try
             {
-                res = JsonConvert.DeserializeObject<DownloadResult>(vlist.ToString());
+                res = JsonConvert.DeserializeObject<DownloadResult>(retStr.ToString());
             }
             catch (Exception e)
             {
@@ -462,42 +451,42 @@ namespace Syromex.UpgradeWrap.Helpers
         /// </summary>
         public static string InstallLoadPath(string module_id)
         {
-            string LOCADPATH;
+            string folderName;
 
             switch (module_id)
             {
                 case "com.syromex.drfonewin.clone":
-                    LOCADPATH = "Clone";
+                    folderName = "Clone";
                     break;
                 case "com.syromex.drfonewin.transfer":
-                    LOCADPATH = "Transfer";
+                    folderName = "Transfer";
                     break;
                 case "com.syromex.drfonewin.backup":
-                    LOCADPATH = "Backup";
+                    folderName = "Backup";
                     break;
                 case "com.syromex.drfonewin.repair":
-                    LOCADPATH = "Repair";
+                    folderName = "Repair";
                     break;
                 case "com.syromex.drfonewin.recovery":
-                    LOCADPATH = "Recovery";
+                    folderName = "Recovery";
                     break;
                 case "com.syromex.drfonewin.unlock":
-                    LOCADPATH = "Unlock";
+                    folderName = "Unlock";
                     break;
                 case "com.syromex.drfonewin.socialapp":
-                    LOCADPATH = "SocialApps";
+                    folderName = "SocialApps";
                     break;
                 case "com.syromex.drfonewin.eraser":
-                    LOCADPATH = "Eraser";
+                    folderName = "Eraser";
                     break;
                 case "com.syromex.drfonewin.virtuallocation":
-                    LOCADPATH = "VirtualLocation";
+                    folderName = "VirtualLocation";
                     break;
                 default:
-                    LOCADPATH = "";
+                    folderName = "";
                     break;
             }
-            return LOCADPATH;
+            return folderName;
         }
 
         /// <summary>
@@ -506,42 +495,42 @@ namespace Syromex.UpgradeWrap.Helpers
         /// </summary>
         public static string OldProduct2NewProduct(string OldProduct)
         {
-            string OldProductName;
+            string newProductName;
 
             switch (OldProduct)
             {
                 case "com.syromex.drfonewin.toolkit":
-                    OldProductName = "Syromex ToolKit";
+                    newProductName = "Syromex ToolKit";
                     break;
                 case "com.syromex.drfonewin.backup":
-                    OldProductName = "Dr.Fone Backup";
+                    newProductName = "Dr.Fone Backup";
                     break;
                 case "com.syromex.drfonewin.clone":
-                    OldProductName = "Syromex ToolKit";
+                    newProductName = "Syromex ToolKit";
                     break;
                 case "com.syromex.drfonewin.eraser":
-                    OldProductName = "Syromex ToolKit";
+                    newProductName = "Syromex ToolKit";
                     break;
                 case "com.syromex.drfonewin.repair":
-                    OldProductName = "Syromex ToolKit";
+                    newProductName = "Syromex ToolKit";
                     break;
                 case "com.syromex.drfonewin.transfer":
-                    OldProductName = "Syromex ToolKit";
+                    newProductName = "Syromex ToolKit";
                     break;
                 case "com.syromex.drfonewin.unlock":
-                    OldProductName = "Syromex ToolKit";
+                    newProductName = "Syromex ToolKit";
                     break;
                 case "com.syromex.drfonewin.socialapp":
-                    OldProductName = "Syromex ToolKit";
+                    newProductName = "Syromex ToolKit";
                     break;
                 case "com.syromex.drfonewin.virtuallocation":
-                    OldProductName = "Syromex ToolKit";
+                    newProductName = "Syromex ToolKit";
                     break;
                 default:
-                    OldProductName = "";
+                    newProductName = "";
                     break;
             }
-            return OldProductName;
+            return newProductName;
         }
 
         /// <summary>
@@ -550,48 +539,48 @@ namespace Syromex.UpgradeWrap.Helpers
         /// </summary>
         public static string LanguageTransformation(string lang)
         {
-            string i;
+            string code;
             switch (lang)
             {
                 case "en-US":
-                    i = "ENG";
+                    code = "ENG";
                     break;
                 case "zh-CN":
-                    i = "CHS";
+                    code = "CHS";
                     break;
                 case "zh-TW":
-                    i = "CHT";
+                    code = "CHT";
                     break;
                 case "ko-KR":
-                    i = "KOR";
+                    code = "KOR";
                     break;
                 case "ja-JP":
-                    i = "JPN";
+                    code = "JPN";
                     break;
                 case "it-IT":
-                    i = "ITA";
+                    code = "ITA";
                     break;
                 case "pt-PT":
-                    i = "PTG";
+                    code = "PTG";
                     break;
                 case "fr-FR":
-                    i = "FRA";
+                    code = "FRA";
                     break;
                 case "es-ES":
-                    i = "ESP";
+                    code = "ESP";
                     break;
                 case "de-DE":
-                    i = "DEU";
+                    code = "DEU";
                     break;
                 case "ar-SA":
-                    i = "ARG";
+                    code = "ARG";
                     break;
                 default:
                     Trace.WriteLine("   LanguageTransformation Error : " + lang);
-                    i = "ENG";
+                    code = "ENG";
                     break;
             }
-            return i;
+            return code;
         }
     }
 }

@@ -253,8 +253,8 @@ namespace Syromex.UpgradeWrap.Tasks
             try
             {
                 CheckUpgradeFile readJson = UpgradeWasHelpers.ReadCheckUpgradeFileToJson(downloadParams.Path);
-                ReportParams repostParams = new ReportParams();
-                repostParams.SetParams(readJson);
+                ReportParams reportParams = new ReportParams();
+                reportParams.SetParams(readJson);
 
                 startUpdateParams upParams = new startUpdateParams();
                 upParams.CurrentVersion = downloadParams.Version;
@@ -273,10 +273,10 @@ namespace Syromex.UpgradeWrap.Tasks
                     upParams.ProductName = "DrFone." + UpgradeWasHelpers.InstallLoadPath(module_id);
                 }
 
-                repostParams.installStart = installStartTime;
-                repostParams.installEnd = installEndTime;
-                repostParams.install_params = upParams.toString();
-                UpgradeWasHelpers.DataReport(repostParams);
+                reportParams.installStart = installStartTime;
+                reportParams.installEnd = installEndTime;
+                reportParams.install_params = upParams.toString();
+                UpgradeWasHelpers.DataReport(reportParams);
             }
             catch (Exception)
             {
