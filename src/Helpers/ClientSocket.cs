@@ -30,7 +30,7 @@ namespace Syromex.UpgradeWrap.Helpers
                 Trace.WriteLine("port: " + port, "ClientSocket.RequestService");
                 IPAddress addr = IPAddress.Parse("127.0.0.1");
                 IPEndPoint toBind = new IPEndPoint(addr, port);
-                EndPoint ep = (EndPoint)toBind;
+                EndPoint ep = toBind;
                 if (string.IsNullOrEmpty(arguments)) arguments = "test";
                 string msg = packagePath + " \n " + arguments + " \n Admin \n " + Process.GetCurrentProcess().Id;
                 Trace.WriteLine("msg: " + msg, "ClientSocket.RequestService");

@@ -62,7 +62,7 @@ namespace Syromex.UpgradeWrap.Tasks
                     DownloadTask downloadTask = new DownloadTask(app_id, upgradeInfo.module_id, m_id2UpgradeInfo, downloadTimeOutSec, bDebug, null, null);
                     downloadTask.Completed += new AsyncTaskCompletedEventHandler(downloadTask_Completed);
                     downloadTask.ProgressChanged += new IProgressChangedEventHandler(downloadTask_ProgressChanged);
-                    bOk = ExecuteTask((AsyncTask)downloadTask);
+                    bOk = ExecuteTask(downloadTask);
                     if (bOk)
                     {
                         Trace.WriteLine("start InstallTask.", "AppUpgradeTask.OnWork");
@@ -70,7 +70,7 @@ namespace Syromex.UpgradeWrap.Tasks
                         installTask.ProgressChanged += new IProgressChangedEventHandler(installTask_ProgressChanged);
                         installTask.Completed += new AsyncTaskCompletedEventHandler(installTask_Completed);
                        
-                        bOk = ExecuteTask((AsyncTask)installTask);
+                        bOk = ExecuteTask(installTask);
 
                         
                     }
